@@ -71,6 +71,16 @@ namespace SMEVService
             }
         }
 
+        /// <summary>
+        /// Запуск обработки.
+        /// </summary>
+        /// <param name="cancellationToken">Токен отмены.</param>
+        /// <returns>Задача запуска.</returns>
+        public Task StartAsync(CancellationToken cancellationToken)
+        {
+            _executingTask = Task.Run(Work);
+            return _executingTask;
+        }
 
         /// <summary>
         /// Остановка обработки.
