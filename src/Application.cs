@@ -105,13 +105,13 @@ namespace SMEVService
 
                         logConfig.WriteTo.Async(conf =>
                         {
-                            // Events are grouped by calendar day, so each day gets its own folder,
-                            // e.g. Logs/2024-03-05/Log_20240305.log. With a limit of one mapped
-                            // sink, the previous day's sink is closed when a new day starts.
+                            // Events are grouped by calendar day, so each day gets its own file,
+                            // e.g. Logs/Log_20240305.log. With a limit of one mapped sink, the
+                            // previous day's sink is closed when a new day starts.
                             conf.Map(le => new DateTime(le.Timestamp.Year, le.Timestamp.Month, le.Timestamp.Day), (day, wt) =>
                             {
                                 // Files are capped at 1 GiB each, and only the 7 newest are kept.
-                                wt.File(Path.Combine(assemblyLocation, logPath, string.Format("{0:yyyy-MM-dd}", day), @"Log_.log"),
+                                wt.File(Path.Combine(assemblyLocation, logPath, @"Log_.log"),
                                     rollingInterval: RollingInterval.Day,
                                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:t4}] {Message:j}{NewLine}",
                                     restrictedToMinimumLevel: LogEventLevel.Verbose,

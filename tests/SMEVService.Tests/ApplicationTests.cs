@@ -12,17 +12,25 @@ namespace SMEVService.Tests
     public class ApplicationTests
     {
         /// <summary>
-        /// Настройки по умолчанию: дневной лог в папке LogPath.
+        /// Настройки по умолчанию: дневной лог в папке LogPath, где остаются только 7 новых логов.
         /// </summary>
         [Fact]
         public void StartsAndStopsWithDefaultSinks()
         {
-            string folder = RunProgram("{ \"SmevConfig\": { \"LogPath\": \"MyLogs\" } }");
-
             DateTime today = DateTime.Now;
-            string log = File.ReadAllText(Path.Combine(folder, "MyLogs", $"{today:yyyy-MM-dd}", $"Log_{today:yyyyMMdd}.log"));
+            string[] oldLogs = new string[7];
+            for (int i = 0; i < oldLogs.Length; i++)
+            {
+                oldLogs[i] = Path.Combine("MyLogs", $"Log_{today.AddDays(i - 7):yyyyMMdd}.log");
+            }
+
+            string folder = RunProgram("{ \"SmevConfig\": { \"LogPath\": \"MyLogs\" } }", oldLogs);
+
+            string log = File.ReadAllText(Path.Combine(folder, "MyLogs", $"Log_{today:yyyyMMdd}.log"));
             AssertInOrder(log, "Для логирования используются настройки по-умолчанию.",
                 "Сервер обмена СМЭВ запущен.", "Сервер обмена СМЭВ остановлен.");
+            Assert.Equal(7, Directory.GetFiles(Path.Combine(folder, "MyLogs")).Length);
+            Assert.False(File.Exists(Path.Combine(folder, oldLogs[0])));
             Directory.Delete(folder, true);
         }
 
@@ -46,8 +54,9 @@ namespace SMEVService.Tests
         /// Запуск копии программы с заданным appsettings.json, ожидание запуска сервера и остановка по SIGTERM.
         /// </summary>
         /// <param name="appsettings">Содержимое appsettings.json.</param>
+        /// <param name="oldFiles">Файлы, которые уже есть в папке программы до запуска.</param>
         /// <returns>Папка программы.</returns>
-        private static string RunProgram(string appsettings)
+        private static string RunProgram(string appsettings, params string[] oldFiles)
         {
             string folder = Directory.CreateTempSubdirectory("smev").FullName;
             foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
@@ -56,6 +65,11 @@ namespace SMEVService.Tests
             }
 
             File.WriteAllText(Path.Combine(folder, "appsettings.json"), appsettings);
+            foreach (string file in oldFiles)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file)));
+                File.WriteAllText(Path.Combine(folder, file), "");
+            }
 
             ProcessStartInfo startInfo = new ProcessStartInfo("dotnet", "SMEVService.dll")
             {
