@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
 using Serilog;
 using Serilog.Events;
@@ -49,7 +50,7 @@ namespace SMEVService
                     ServiceProvider.Configure(services);
 
                     // устанавливаем сервисы
-                    if (MicroserviceHelper.IsMicroservice())
+                    if (WindowsServiceHelpers.IsWindowsService())
                     {
                         // Under the service control manager the custom lifetime owns AppService
                         // and starts it itself, so it is not also registered as a hosted service;
@@ -142,7 +143,7 @@ namespace SMEVService
                     Log.Information(strMessage);
                 });
 
-            if (!MicroserviceHelper.IsMicroservice())
+            if (!WindowsServiceHelpers.IsWindowsService())
             {
                 builder.UseConsoleLifetime();
             }
