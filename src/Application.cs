@@ -33,7 +33,7 @@ namespace SMEVService
             // Config and log paths are resolved against the executable's folder, not the working
             // directory, because a Windows service starts in the system directory.
             string assemblyLocation = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            Smev.Server.SmevConfig smevConfig = new SmevConfig();
+            SmevConfig smevConfig = new SmevConfig();
 
             // smevConfig is bound by hand inside ConfigureLogging, because the logger is built
             // before the options system can supply SmevConfig.
@@ -42,8 +42,7 @@ namespace SMEVService
                 {
                     // задаем конфигурационные файлы
                     config.SetBasePath(assemblyLocation)
-                    .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
-                    .Build();
+                    .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true);
                 })
                 .ConfigureServices((hostContext, services) =>
                 {
