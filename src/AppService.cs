@@ -14,7 +14,7 @@ namespace SMEVService
     public partial class AppService : IHostedService, IDisposable
     {
         /// <summary>
-        /// Руководитель логирования.
+        /// Логер.
         /// </summary>
         private readonly ILogger _logger;
 
@@ -24,7 +24,7 @@ namespace SMEVService
         private readonly IOptions<SmevConfig> _smevConfig;
 
         /// <summary>
-        /// Задача жизни.
+        /// Задача выполнения.
         /// </summary>
         private Task _executingTask;
 
@@ -43,7 +43,7 @@ namespace SMEVService
         /// .ctor.
         /// </summary>
         /// <param name="logger">Логер.</param>
-        /// <param name="smevConfig">Кофигурация СМЭВ.</param>
+        /// <param name="smevConfig">Конфигурация СМЭВ.</param>
         public AppService(ILogger<AppService> logger, IOptions<SmevConfig> smevConfig)
         {
             _logger = logger;

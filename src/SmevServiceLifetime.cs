@@ -28,7 +28,7 @@ namespace SMEVService
         /// <param name="environment">Окружение.</param>
         /// <param name="applicationLifetime">Жизнь приложения.</param>
         /// <param name="loggerFactory">Фабрика логгера.</param>
-        /// <param name="optionsAccessor">Оценщик действий.</param>
+        /// <param name="optionsAccessor">Параметры хоста.</param>
         /// <param name="smevConfig">Конфигурация.</param>
         public SmevServiceLifetime(ILogger<AppService> logger, IHostEnvironment environment, IHostApplicationLifetime applicationLifetime, ILoggerFactory loggerFactory, IOptions<HostOptions> optionsAccessor, IOptions<SmevConfig> smevConfig)
             : base(environment, applicationLifetime, loggerFactory, optionsAccessor) => _service = new AppService(logger, smevConfig);
